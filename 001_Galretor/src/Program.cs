@@ -80,7 +80,7 @@ internal class Program {
         }
         if (args.Contains("--license-check", StringComparer.OrdinalIgnoreCase)) {
             var activation = await service.VerifyCurrentAsync();
-            Console.WriteLine(JsonSerializer.Serialize(new { success = activation.Success, message = activation.Message, validUntilUtc = activation.ValidUntilUtc, checkAfterMilliseconds = OnlineLicenseService.CheckAfterMilliseconds(activation) }));
+            Console.WriteLine(JsonSerializer.Serialize(new { authorized = activation.Success, message = activation.Message, validUntilUtc = activation.ValidUntilUtc, checkAfterMs = OnlineLicenseService.CheckAfterMilliseconds(activation) }));
             Environment.ExitCode = activation.Success ? 0 : 3; return;
         }
         if (args.Contains("--license-status", StringComparer.OrdinalIgnoreCase)) {
