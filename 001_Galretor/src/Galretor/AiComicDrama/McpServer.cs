@@ -113,7 +113,7 @@ internal sealed class McpServer
             switch (name)
             {
                 case "get_skill_topic":
-                    return ToolText(store.Get(Text(arguments, "topic")), false);
+                    return ToolText(store.Get(MotherImagePolicy.Text(arguments, "topic")), false);
                 case "validate_storyboard":
                     return ToolText(ValidateStoryboard(arguments).ToText(), false);
                 case "review_storyboard":
@@ -135,14 +135,14 @@ internal sealed class McpServer
     {
         using var routingDocument = JsonDocument.Parse(store.Get("storyboard_routing"));
         var routing = routingDocument.RootElement;
-        string plan = Text(arguments, "plan"), prompt = Text(arguments, "prompt");
+        string plan = MotherImagePolicy.Text(arguments, "plan"), prompt = MotherImagePolicy.Text(arguments, "prompt");
         var motherImage = MotherImagePolicy.Validate(arguments, plan, routing);
-        var structural = StoryboardValidator.Validate(plan, prompt, Int(arguments, "reference_image_count"), Int(arguments, "reference_audio_count"),
+        var structural = StoryboardValidator.Validate(plan, prompt, MotherImagePolicy.Int(arguments, "reference_image_count"), MotherImagePolicy.Int(arguments, "reference_audio_count"),
             arguments.TryGetProperty("duration_seconds", out var duration) && duration.ValueKind == JsonValueKind.Number ? duration.GetDouble() : double.NaN,
-            Text(arguments, "combat_intensity"), Int(arguments, "contact_sheet_width_px"), Int(arguments, "contact_sheet_height_px"),
-            Text(arguments, "storyboard_video_ratio"), motherImage.AcceptDimensionDefects, routing);
+            MotherImagePolicy.Text(arguments, "combat_intensity"), MotherImagePolicy.Int(arguments, "contact_sheet_width_px"), MotherImagePolicy.Int(arguments, "contact_sheet_height_px"),
+            MotherImagePolicy.Text(arguments, "storyboard_video_ratio"), motherImage.AcceptDimensionDefects, routing);
         var errors = motherImage.Errors.Concat(structural.Errors)
-            .Concat(StoryboardStylePolicy.Validate(Text(arguments, "selected_style_id"), prompt, store.Get("storyboard_styles"))).ToList();
+            .Concat(StoryboardStylePolicy.Validate(MotherImagePolicy.Text(arguments, "selected_style_id"), prompt, store.Get("storyboard_styles"))).ToList();
         return new ValidationOutcome(errors.Count == 0, errors, motherImage.Warnings);
     }
 
@@ -150,13 +150,4 @@ internal sealed class McpServer
     {
         ["content"] = new JsonArray(new JsonObject { ["type"] = "text", ["text"] = text }), ["isError"] = isError
     };
-
-    private static string Text(JsonElement arguments, string name) =>
-        arguments.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() ?? "" : "";
-
-    /// <summary>
-    /// A missing, non-numeric or out-of-range count becomes -1, which the validators report.
-    /// </summary>
-    private static int Int(JsonElement arguments, string name) =>
-        arguments.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out int number) ? number : -1;
 }

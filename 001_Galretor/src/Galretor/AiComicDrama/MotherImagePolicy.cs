@@ -54,6 +54,6 @@ internal static class MotherImagePolicy {
  /// A missing, non-numeric or out-of-range value becomes -1, which fails every count and size check
  /// above.
  /// </summary>
- private static int Int(JsonElement value,string name)=>value.TryGetProperty(name,out var v)&&v.ValueKind==JsonValueKind.Number&&v.TryGetInt32(out int i)?i:-1;
- private static string Text(JsonElement value,string name)=>value.TryGetProperty(name,out var v)&&v.ValueKind==JsonValueKind.String?v.GetString()??"":"";
+ internal static int Int(JsonElement value,string name)=>value.TryGetProperty(name,out var v)&&v.ValueKind==JsonValueKind.Number&&v.TryGetInt32(out int i)?i:-1;
+ internal static string Text(JsonElement value,string name)=>value.TryGetProperty(name,out var v)&&v.ValueKind==JsonValueKind.String?v.GetString()??"":"";
 }
