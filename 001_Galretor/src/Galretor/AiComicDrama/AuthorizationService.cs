@@ -65,9 +65,9 @@ internal sealed class AuthorizationService
         if (lease.ProductId != GeneratedSecurity.ProductId) return (new ActivationResult(false, "授权文件不属于本产品。"), "");
         if (lease.Features?.Contains(GeneratedSecurity.RequiredFeature) != true)
             return (new ActivationResult(false, "授权未包含所需功能：" + GeneratedSecurity.RequiredFeature), "");
-        var binding = MachineIdentity.GetBindingStatus();
-        if (!binding.Supported) return (new ActivationResult(false, binding.Message), "");
-        if (lease.MachineCode != binding.MachineCode) return (new ActivationResult(false, "授权文件不属于本机（机器码不符）。"), "");
+        string machineCode = MachineIdentity.GetMachineCode();
+        if (machineCode.Length == 0) return (new ActivationResult(false, MachineIdentity.GetBindingStatus().Message), "");
+        if (lease.MachineCode != machineCode) return (new ActivationResult(false, "授权文件不属于本机（机器码不符）。"), "");
         if (lease.ExpiresUtc <= DateTimeOffset.UtcNow)
             return (new ActivationResult(false, $"授权已于 {lease.ExpiresUtc:yyyy-MM-dd HH:mm}（UTC）过期，请重新在线激活。"), "");
         return (new ActivationResult(true, "授权有效。", lease.ExpiresUtc), lease.Username ?? "");

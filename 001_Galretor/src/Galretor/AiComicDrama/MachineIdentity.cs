@@ -33,7 +33,10 @@ internal static class MachineIdentity
             OperatingSystem.IsWindows() ? "user-profile-file" : "user-file-0600", Convert.ToBase64String(publicKey), "设备绑定可用。");
     }
 
-    internal static string GetMachineCode() => GetBindingStatus().MachineCode;
+    /// <summary>
+    /// The machine code alone, without touching the device key; empty when there is no anchor.
+    /// </summary>
+    internal static string GetMachineCode() => ReadHardwareAnchor() is { } anchor && !string.IsNullOrWhiteSpace(anchor) ? MachineCodeFrom(anchor) : "";
 
     /// <summary>
     /// Signs challengeId, nonce, username and the machine code, one per line in UTF-8, with the
@@ -41,10 +44,10 @@ internal static class MachineIdentity
     /// </summary>
     internal static string SignActivationProof(string challengeId, string nonce, string username)
     {
-        var binding = GetBindingStatus();
-        if (!binding.Supported) throw new InvalidOperationException(binding.Message);
+        string machineCode = GetMachineCode();
+        if (machineCode.Length == 0) throw new InvalidOperationException(GetBindingStatus().Message);
         using var key = LoadOrCreateDeviceKey();
-        return Convert.ToBase64String(key.SignData(Encoding.UTF8.GetBytes(string.Join("\n", challengeId, nonce, username, binding.MachineCode)), HashAlgorithmName.SHA256));
+        return Convert.ToBase64String(key.SignData(Encoding.UTF8.GetBytes(string.Join("\n", challengeId, nonce, username, machineCode)), HashAlgorithmName.SHA256));
     }
 
     private static string? ReadHardwareAnchor()
