@@ -63,6 +63,8 @@ public class StoryboardValidatorTests
         Assert.Contains("最后时间点必须精确覆盖声明时长", Errors("standard_text", Prompts.StandardText, duration: 5));
         Assert.Contains("每个生成段的最终总时长必须为整数秒", Errors("standard_text", Prompts.StandardText, duration: 4.5));
         Assert.Contains("时间区间必须从 0.0 秒开始", Errors("standard_text", Prompts.StandardText.Replace("0-2秒", "1-2秒")));
+        // Two intervals on one field line of a structured shot are reported, not thrown.
+        Assert.Contains("第 1 与第 2 个时间区间不连续", Errors("seedance_2_5_text", Prompts.Seedance().Replace("运镜：缓慢推近。", "运镜：0-1秒缓慢推近，1-2秒横移跟随。")));
     }
 
     [Fact]

@@ -38,6 +38,7 @@ public class ValidatorProgramTests
         Assert.False(failed.Json.GetProperty("passed").GetBoolean());
         Assert.Contains("最后时间点必须精确覆盖声明时长", Errors(failed));
         Assert.Contains("结尾必须精确为（不要BGM，不要字幕）", Errors(failed));
+        Assert.Contains("第 1 与第 2 个时间区间不连续", Errors(Validate(Passing.Replace("运镜：缓慢推近。", "运镜：0-1秒缓慢推近，1-2秒横移跟随。"))));
 
         var malformed = Programs.Run(Path.Combine(Programs.Output("002_Galretor/src"), "Galretor.dll"), [], "{\"args\":{}}");
         Assert.Equal(1, malformed.Code);

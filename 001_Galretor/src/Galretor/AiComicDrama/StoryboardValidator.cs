@@ -205,7 +205,8 @@ internal static partial class StoryboardValidator
         // "extra" captions may be refused.
         var ending = hasPlotCaption ? "（不要BGM，不要额外字幕）" : "（不要BGM，不要字幕）";
         if (!prompt.TrimEnd().EndsWith(ending, StringComparison.Ordinal)) errors.Add($"结尾必须精确为{ending}");
-        if (!ThreeCameraBrackets().IsMatch(prompt))
+        // Every line holding a time interval is a timed shot and needs its own three brackets.
+        if (!ThreeCameraBrackets().IsMatch(prompt) || prompt.Split('\n').Any(line => TimeInterval().IsMatch(line) && !ThreeCameraBrackets().IsMatch(line)))
             errors.Add("每个时间镜头应使用 [景深][明确拍摄角度][景别与运镜] 三个连续镜头括号");
         foreach (var token in new[] { "[景深：", "[镜头：", "[景别：", "[机位：", "[运镜：", "[焦点：" })
             if (prompt.Contains(token, StringComparison.Ordinal)) errors.Add($"不得使用字段式镜头标签 {token}");
@@ -660,7 +661,8 @@ internal static partial class StoryboardValidator
             if (stop >= 0) scannedSection = scannedSection[..stop];
         }
         // Structured headers make a shot span several lines, up to the line break before the next
-        // interval. Otherwise a shot is just the line holding its interval.
+        // interval (at least its own line, when the next interval shares it). Otherwise a shot is
+        // just the line holding its interval.
         var structuredShots = Seedance25ShotHeader().IsMatch(scannedSection);
         var intervalMatches = TimeInterval().Matches(scannedSection);
         var shotNumber = 0;
@@ -675,7 +677,7 @@ internal static partial class StoryboardValidator
             var lineEnd = scannedSection.IndexOfAny(['\r', '\n'], interval.Index + interval.Length);
             if (lineEnd < 0) lineEnd = scannedSection.Length;
             if (structuredShots) lineEnd = shotIndex + 1 < intervalMatches.Count
-                ? scannedSection.LastIndexOfAny(['\r', '\n'], intervalMatches[shotIndex + 1].Index - 1)
+                ? Math.Max(lineEnd, scannedSection.LastIndexOfAny(['\r', '\n'], intervalMatches[shotIndex + 1].Index - 1))
                 : scannedSection.Length;
             var line = scannedSection[lineStart..lineEnd];
             var speechLine = PlotCaption.Replace(line, string.Empty);

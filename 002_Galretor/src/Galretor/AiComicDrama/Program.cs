@@ -171,7 +171,7 @@ internal static partial class StoryboardValidator
         ValidateLeadingImageMappings(prompt, referenceImages, errors);
         var suffix = HasPlotCaption(prompt) ? "（不要BGM，不要额外字幕）" : "（不要BGM，不要字幕）";
         if (!prompt.TrimEnd().EndsWith(suffix, StringComparison.Ordinal)) errors.Add("结尾必须精确为" + suffix);
-        if (!ThreeCameraBrackets().IsMatch(prompt)) errors.Add("每个时间镜头应使用 [景深][明确拍摄角度][景别与运镜] 三个连续镜头括号");
+        if (!ThreeCameraBrackets().IsMatch(prompt) || prompt.Split('\n').Any(line => TimeInterval().IsMatch(line) && !ThreeCameraBrackets().IsMatch(line))) errors.Add("每个时间镜头应使用 [景深][明确拍摄角度][景别与运镜] 三个连续镜头括号");
         foreach (var forbidden in new[] { "[景深：", "[镜头：", "[景别：", "[机位：", "[运镜：", "[焦点：" })
             if (prompt.Contains(forbidden, StringComparison.Ordinal)) errors.Add("不得使用字段式镜头标签 " + forbidden);
         ValidateTiming(prompt, duration, errors);
@@ -630,8 +630,8 @@ internal static partial class StoryboardValidator
             var lineStart = timeline.LastIndexOfAny(['\r', '\n'], Math.Max(0, match.Index - 1)); lineStart = lineStart < 0 ? 0 : lineStart + 1;
             var lineEndIndex = timeline.IndexOfAny(['\r', '\n'], match.Index + match.Length); if (lineEndIndex < 0) lineEndIndex = timeline.Length;
             // Seedance headers put the speech on the lines below the header. For them the shot
-            // text runs up to the line before the next timecode.
-            if (varying) lineEndIndex = i + 1 < matches.Count ? timeline.LastIndexOfAny(['\r', '\n'], matches[i + 1].Index - 1) : timeline.Length;
+            // text runs up to the line before the next timecode, and at least to the end of its own line.
+            if (varying) lineEndIndex = i + 1 < matches.Count ? Math.Max(lineEndIndex, timeline.LastIndexOfAny(['\r', '\n'], matches[i + 1].Index - 1)) : timeline.Length;
             var lineStartIndex = lineStart;
             var line = timeline[lineStartIndex..lineEndIndex];
             var nonQuotedMetadata = PlotCaption.Replace(line, string.Empty);
