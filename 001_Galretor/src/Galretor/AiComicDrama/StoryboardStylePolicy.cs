@@ -15,7 +15,7 @@ internal static class StoryboardStylePolicy {
   if(selected.Length>0 && !Regex.IsMatch(styleDocument,"(?m)^### "+Regex.Escape(selected)+@"[｜|]")) errors.Add("所选风格不在当前完整规则中。");
   // The lookarounds stop A01 from matching inside A012 or XA01.
   if(selected.Length>0 && Regex.IsMatch(prompt,@"(?<![A-Z0-9])"+Regex.Escape(selected)+@"(?![A-Z0-9])")) errors.Add("客户可见分镜提示词不得包含内部风格编号。");
-  if(expected.TryGetValue(selected,out var phrase2) && !prompt.Contains(phrase2,StringComparison.Ordinal)) errors.Add("分镜缺少当前风格库规定的四短语风格约束。");
+  if(expected.TryGetValue(selected,out var required) && !prompt.Contains(required,StringComparison.Ordinal)) errors.Add("分镜缺少当前风格库规定的四短语风格约束。");
   if(expected.Any(pair=>pair.Key!=selected && prompt.Contains(pair.Value,StringComparison.Ordinal))) errors.Add("分镜使用了其他风格的四短语约束。");
   return errors;
  }

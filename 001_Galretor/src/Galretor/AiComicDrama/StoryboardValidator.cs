@@ -681,7 +681,7 @@ internal static partial class StoryboardValidator
                 : scannedSection.Length;
             var line = scannedSection[lineStart..lineEnd];
             var speechLine = PlotCaption.Replace(line, string.Empty);
-            var otherSpokenContent = QuotedSpeech().Replace(speechLine, string.Empty);
+            var unquotedText = QuotedSpeech().Replace(speechLine, string.Empty);
             var start = double.Parse(interval.Groups[1].Value, CultureInfo.InvariantCulture);
             var end = double.Parse(interval.Groups[2].Value, CultureInfo.InvariantCulture);
             // Only the final shot may reserve 1 s, and only when the plan allows it and the line
@@ -699,7 +699,7 @@ internal static partial class StoryboardValidator
             // from length limits. Combat and long-take markers are only looked for outside quoted
             // speech.
             if (!enforceShotDuration || (reservedTail > 0.0 && shotSeconds <= 0.001) ||
-                SpecialLongOrCombatMarker().IsMatch(otherSpokenContent)) continue;
+                SpecialLongOrCombatMarker().IsMatch(unquotedText)) continue;
             // The 0.499 and 4.001 thresholds allow for floating-point error around 0.5 s and 4.0
             // s.
             if (shotSeconds < 0.499) errors.Add($"第 {shotNumber} 个普通镜头少于 0.5 秒；无法形成可读视觉节拍");
@@ -708,7 +708,7 @@ internal static partial class StoryboardValidator
                 if (shotSeconds > 4.001) errors.Add($"第 {shotNumber} 个说话镜头超过 4.0 秒；请按量化语速承载并在自然边界拆分或连续跨镜");
                 continue;
             }
-            if (KeyHeldBeatMarker().IsMatch(otherSpokenContent))
+            if (KeyHeldBeatMarker().IsMatch(unquotedText))
             {
                 if (shotSeconds > 4.001) errors.Add($"第 {shotNumber} 个关键情绪、重大揭示或有意停留镜头超过 4.0 秒");
                 continue;
@@ -729,18 +729,18 @@ internal static partial class StoryboardValidator
         int shotNumber,
         List<string> errors)
     {
-        var uplevelCount = 0;
+        var utteranceCharacters = 0;
         double punctuationPause = 0;
         foreach (Match speechMatch in speechMatches)
         {
             var utterance = speechMatch.Groups[1].Value;
             // Only letters and digits count as spoken characters. Chinese characters count as
             // letters, while punctuation and spaces do not.
-            uplevelCount += utterance.Count(char.IsLetterOrDigit);
+            utteranceCharacters += utterance.Count(char.IsLetterOrDigit);
             punctuationPause += EstimatePunctuationPause(utterance);
         }
         // Quotes containing only punctuation set no rate limit.
-        if (uplevelCount == 0) return;
+        if (utteranceCharacters == 0) return;
 
         // Punctuation pauses are subtracted from shot time. For example, “你好，世界。” in a 2 s shot
         // gives 4 characters and a 0.425 s pause, so the rate is 4 / 1.575 ≈ 2.54 chars/s.
@@ -751,7 +751,7 @@ internal static partial class StoryboardValidator
             return;
         }
 
-        var rate = uplevelCount / availableSeconds;
+        var rate = utteranceCharacters / availableSeconds;
         // The default cap of 8 chars/s is deliberately above the 6–7 chars/s norm quoted in the
         // message.
         var maximumRate = 8.0;

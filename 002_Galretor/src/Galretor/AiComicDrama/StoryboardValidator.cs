@@ -511,7 +511,7 @@ internal static partial class StoryboardValidator
     /// <summary>
     /// "设备音" is treated as the same kind as "系统音", so both spellings match either way.
     /// </summary>
-    private static string WireKind(string kind) => kind == "设备音" ? "系统音" : kind;
+    private static string NormalizeKind(string kind) => kind == "设备音" ? "系统音" : kind;
 
     /// <summary>声明顺序是真实剧本序；语音必须只按顺序匹配，不能用独立字符串集合作减法。</summary>
     private static List<Voice> Cues(string shot, int number)
@@ -564,7 +564,7 @@ internal static partial class StoryboardValidator
         foreach (var row in source.EnumerateArray())
         {
             string Field(string k) => row.ValueKind == JsonValueKind.Object && row.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString()! : "";
-            var text = Field("text"); var speaker = Field("speaker"); var kind = WireKind(Field("kind"));
+            var text = Field("text"); var speaker = Field("speaker"); var kind = NormalizeKind(Field("kind"));
             // One invalid row stops the whole check, so the offsets built so far are never used
             // partially.
             if (string.IsNullOrWhiteSpace(text) || string.IsNullOrWhiteSpace(speaker) || kind is not ("对白" or "画外音" or "系统音")) { errors.Add($"原句{expected.Count + 1}的声源、声音类型或原文无效。"); return; }
@@ -618,7 +618,7 @@ internal static partial class StoryboardValidator
         var timeline = prompt.Contains("【逐镜分镜】", StringComparison.Ordinal) ? GetSectionBody(prompt, "【逐镜分镜】", "【声音与特效因果】") : GetSectionBody(prompt, "【时间与动作】", null);
         if (string.IsNullOrEmpty(timeline)) timeline = prompt;
         foreach (var marker in new[] { "【结束状态】", "【尾帧落点】", "【音效】" }) { var stop = timeline.IndexOf(marker, StringComparison.Ordinal); if (stop >= 0) timeline = timeline[..stop]; }
-        var varying = Seedance25ShotHeader().IsMatch(timeline);
+        var structuredShots = Seedance25ShotHeader().IsMatch(timeline);
         var matches = TimeInterval().Matches(timeline);
         int shotNumber = 0, carryNumber = -1; string carrySpeaker = "";
         for (int i = 0; i < matches.Count; i++)
@@ -631,20 +631,19 @@ internal static partial class StoryboardValidator
             var lineEndIndex = timeline.IndexOfAny(['\r', '\n'], match.Index + match.Length); if (lineEndIndex < 0) lineEndIndex = timeline.Length;
             // Seedance headers put the speech on the lines below the header. For them the shot
             // text runs up to the line before the next timecode, and at least to the end of its own line.
-            if (varying) lineEndIndex = i + 1 < matches.Count ? Math.Max(lineEndIndex, timeline.LastIndexOfAny(['\r', '\n'], matches[i + 1].Index - 1)) : timeline.Length;
-            var lineStartIndex = lineStart;
-            var line = timeline[lineStartIndex..lineEndIndex];
-            var nonQuotedMetadata = PlotCaption.Replace(line, string.Empty);
-            var speechContent = QuotedSpeech().Replace(nonQuotedMetadata, string.Empty);
+            if (structuredShots) lineEndIndex = i + 1 < matches.Count ? Math.Max(lineEndIndex, timeline.LastIndexOfAny(['\r', '\n'], matches[i + 1].Index - 1)) : timeline.Length;
+            var line = timeline[lineStart..lineEndIndex];
+            var speechLine = PlotCaption.Replace(line, string.Empty);
+            var unquotedText = QuotedSpeech().Replace(speechLine, string.Empty);
             var currentShotStart = double.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture);
             var declaredShotDuration = double.Parse(match.Groups[2].Value, CultureInfo.InvariantCulture) - currentShotStart;
             // Only the last shot gets the 1-second tail reserve, and only when the plan allows it
             // and the shot says so. A 3-second shot is then checked as 2 seconds.
             var finalShotTailSeconds = reserveFinalSecondTail && i == matches.Count - 1 && line.Contains("最后1秒延续本镜", StringComparison.Ordinal) ? 1.0 : 0;
             var shotDuration = Math.Max(0, declaredShotDuration - finalShotTailSeconds);
-            var matchesInLine = QuotedSpeech().Matches(nonQuotedMetadata);
-            var cues = Cues(nonQuotedMetadata, shotNumber);
-            var carry = Carry.Match(speechContent);
+            var matchesInLine = QuotedSpeech().Matches(speechLine);
+            var cues = Cues(speechLine, shotNumber);
+            var carry = Carry.Match(unquotedText);
             // A carry stays active from the shot after the opening cue through the shot named in
             // "本句至镜N末".
             var ownsCarry = shotNumber <= carryNumber;
@@ -652,8 +651,8 @@ internal static partial class StoryboardValidator
             // quotes.
             if (ownsCarry && (!carry.Success || carry.Groups["name"].Value != carrySpeaker || matchesInLine.Count != 0)) errors.Add($"镜{shotNumber:00}须仅延续（{carrySpeaker}）的同一句原声，不重引、不换声源。");
             if (!ownsCarry && carry.Success) errors.Add($"镜{shotNumber:00}原声承接没有本段对应的完整起声及收声镜。");
-            if (GroupedLipClosure().IsMatch(speechContent) && matchesInLine.Count == 0 && (!ownsCarry || !carry.Success)) errors.Add($"镜{shotNumber:00}没有可听语言或已绑定的原声，不得写集合闭口句。");
-            var ends = EndsAt.Match(speechContent);
+            if (GroupedLipClosure().IsMatch(unquotedText) && matchesInLine.Count == 0 && (!ownsCarry || !carry.Success)) errors.Add($"镜{shotNumber:00}没有可听语言或已绑定的原声，不得写集合闭口句。");
+            var ends = EndsAt.Match(unquotedText);
             var ownedShotDuration = shotDuration;
             if (ends.Success)
             {
@@ -663,20 +662,20 @@ internal static partial class StoryboardValidator
                 if (ownsCarry || cues.Count != 1 || cues[0].Speaker.Length == 0 || endNumber <= shotNumber || endNumber > matches.Count) errors.Add($"镜{shotNumber:00}跨镜原声必须从唯一整句起声，并在本段后续镜末收声。");
                 else { carryNumber = endNumber; carrySpeaker = cues[0].Speaker; ownedShotDuration = double.Parse(matches[endNumber - 1].Groups[2].Value, CultureInfo.InvariantCulture) - currentShotStart; }
             }
-            if (matchesInLine.Count > 0) ValidateSpeechRate(nonQuotedMetadata, matchesInLine, ownedShotDuration, shotNumber, errors);
+            if (matchesInLine.Count > 0) ValidateSpeechRate(speechLine, matchesInLine, ownedShotDuration, shotNumber, errors);
             if (enforceShotDuration)
             {
                 // A final shot of 1 second or less is made up entirely of the tail, so it is not
                 // checked against the duration rules.
                 if (finalShotTailSeconds > 0 && declaredShotDuration <= 1.001) continue;
                 // Combat and long-take markers exempt the shot from the 0.5–4 second bounds.
-                if (SpecialLongOrCombatMarker().IsMatch(speechContent)) continue;
+                if (SpecialLongOrCombatMarker().IsMatch(unquotedText)) continue;
                 if (shotDuration < .499) errors.Add($"第 {shotNumber} 个普通镜头少于 0.5 秒；无法形成可读视觉节拍");
                 if (matchesInLine.Count > 0)
                 {
                     // The slowest plausible pace depends on the markers: 2.0, 3.5 or 5.5
                     // characters per second.
-                    var slowest = VerySlowSpeechMarker().IsMatch(nonQuotedMetadata) ? 2.0 : SlowDramaticSpeechMarker().IsMatch(nonQuotedMetadata) ? 3.5 : 5.5;
+                    var slowest = VerySlowSpeechMarker().IsMatch(speechLine) ? 2.0 : SlowDramaticSpeechMarker().IsMatch(speechLine) ? 3.5 : 5.5;
                     // For example, 11 characters at 5.5 per second plus one comma (0.15) needs
                     // 2.15 seconds. A 5-second shot then exceeds 2.65 and is reported.
                     var required = cues.Sum(v => v.Text.Count(char.IsLetterOrDigit) / slowest + EstimatePunctuationPause(v.Text));
@@ -684,8 +683,8 @@ internal static partial class StoryboardValidator
                     // padded beyond its natural delivery time by more than 0.5 seconds.
                     if (shotDuration > 4.001 && shotDuration > required + .5) errors.Add($"镜{shotNumber:00}超过4秒但没有相应的自然整句表演时长；调整画面，不截断原句。");
                 }
-                else if (KeyHeldBeatMarker().IsMatch(speechContent)) { if (shotDuration > 4.001) errors.Add($"第 {shotNumber} 个关键情绪、重大揭示或有意停留镜头超过 4.0 秒"); }
-                else if (varying) { if (shotDuration > 4.001) errors.Add($"第 {shotNumber} 个普通镜头超过 4.0 秒；长镜头或复杂连续动作须有明确依据"); }
+                else if (KeyHeldBeatMarker().IsMatch(unquotedText)) { if (shotDuration > 4.001) errors.Add($"第 {shotNumber} 个关键情绪、重大揭示或有意停留镜头超过 4.0 秒"); }
+                else if (structuredShots) { if (shotDuration > 4.001) errors.Add($"第 {shotNumber} 个普通镜头超过 4.0 秒；长镜头或复杂连续动作须有明确依据"); }
                 else if (shotDuration > 4.001) errors.Add($"第 {shotNumber} 个普通镜头超过 4.0 秒；长镜头或复杂连续动作须有明确依据");
             }
         }
@@ -710,14 +709,14 @@ internal static partial class StoryboardValidator
         // away from zero or negative values.
         if (availableSpeechSeconds <= .1) { errors.Add($"第 {shotNumber} 个说话镜头的标点停顿预算已超过可用时长"); return; }
         var observed = utteranceCharacters / availableSpeechSeconds;
-        double maximum = 8.0; string plan = "普通对白通常为 6—7 字/秒";
+        double maximum = 8.0; string basis = "普通对白通常为 6—7 字/秒";
         // Markers are checked in order: very slow first, then dramatic, rapid and voice-over. The
         // first match sets the ceiling.
-        if (VerySlowSpeechMarker().IsMatch(line)) { maximum = 3.5; plan = "低于 3.5 字/秒必须有明确的哽咽、犹豫、重伤或戏剧停顿依据"; }
-        else if (SlowDramaticSpeechMarker().IsMatch(line)) { maximum = 5.0; plan = "悲痛、震惊、庄重或重大揭示应为 3.5—4.5 字/秒"; }
-        else if (RapidSpeechMarker().IsMatch(line)) { maximum = 8.5; plan = "紧张争执、快速交锋应为 7—8 字/秒"; }
-        else if (VoiceOverSpeechMarker().IsMatch(line)) { maximum = 7.0; plan = "平静旁白或普通画外音应为 5.5—6.5 字/秒"; }
-        if (observed > maximum + .001) errors.Add($"第 {shotNumber} 个说话镜头语速过快（约 {observed:F2} 字/秒）；{plan}，不得抢读或压缩原文");
+        if (VerySlowSpeechMarker().IsMatch(line)) { maximum = 3.5; basis = "低于 3.5 字/秒必须有明确的哽咽、犹豫、重伤或戏剧停顿依据"; }
+        else if (SlowDramaticSpeechMarker().IsMatch(line)) { maximum = 5.0; basis = "悲痛、震惊、庄重或重大揭示应为 3.5—4.5 字/秒"; }
+        else if (RapidSpeechMarker().IsMatch(line)) { maximum = 8.5; basis = "紧张争执、快速交锋应为 7—8 字/秒"; }
+        else if (VoiceOverSpeechMarker().IsMatch(line)) { maximum = 7.0; basis = "平静旁白或普通画外音应为 5.5—6.5 字/秒"; }
+        if (observed > maximum + .001) errors.Add($"第 {shotNumber} 个说话镜头语速过快（约 {observed:F2} 字/秒）；{basis}，不得抢读或压缩原文");
     }
 
     private static double EstimatePunctuationPause(string utterance)
