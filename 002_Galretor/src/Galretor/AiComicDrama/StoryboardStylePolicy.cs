@@ -22,8 +22,8 @@ internal static class StoryboardStylePolicy {
         // The boundaries stop the code from matching inside a longer run of capitals or digits.
         if(selected.Length>0 && Regex.IsMatch(prompt,@"(?<![A-Z0-9])"+Regex.Escape(selected)+@"(?![A-Z0-9])"))
             errors.Add("客户可见分镜提示词不得包含内部风格编号。");
-        // A style without an anchor line gets no error here. With an empty selection, line 26
-        // flags any known anchor.
+        // A style without an anchor line gets no error here. With an empty selection, the
+        // other-style check below flags any known anchor.
         if(anchors.TryGetValue(selected,out var required) && !prompt.Contains(required,StringComparison.Ordinal))
             errors.Add("分镜缺少当前风格库规定的四短语风格约束。");
         if(anchors.Any(pair=>pair.Key!=selected && prompt.Contains(pair.Value,StringComparison.Ordinal)))
