@@ -62,7 +62,7 @@ internal sealed class ScreenplayCollaborationRunner
                          value.StartsWith("workshop_hongguo/", StringComparison.Ordinal) && value.EndsWith(".md", StringComparison.Ordinal)))
                 resources.Add(key, _store.Get(key));
             request["resources"] = JsonSerializer.SerializeToNode(resources);
-            var nodePath = System.IO.Path.Combine(AppContext.BaseDirectory, "node.exe");
+            var nodePath = Path.Combine(AppContext.BaseDirectory, "node.exe");
             if (!File.Exists(nodePath)) return (false, "RUNTIME_UNAVAILABLE");
             // The appended wrapper replaces executeBody and cli so every run gets authorize and
             // signal from a watcher. A passed check is cached for checkAfterMs, capped at 20

@@ -176,7 +176,7 @@ internal static partial class StoryboardValidator
     /// Same continuity rules as ValidateTiming, but over combat shot headers only. Intervals
     /// mentioned inside shot bodies are ignored.
     /// </summary>
-    private static void ValidateCombatShotTiming(System.Text.RegularExpressions.MatchCollection shotHeaders, double declaredDuration, List<string> errors)
+    private static void ValidateCombatShotTiming(MatchCollection shotHeaders, double declaredDuration, List<string> errors)
     {
         var intervals = shotHeaders
             .Select(match => (
@@ -724,7 +724,7 @@ internal static partial class StoryboardValidator
 
     private static void ValidateSpeechRate(
         string line,
-        System.Text.RegularExpressions.MatchCollection speechMatches,
+        MatchCollection speechMatches,
         double shotDuration,
         int shotNumber,
         List<string> errors)

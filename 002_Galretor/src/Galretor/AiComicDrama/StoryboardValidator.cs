@@ -480,31 +480,31 @@ internal static partial class StoryboardValidator
         }
     }
 
-    [System.Text.RegularExpressions.GeneratedRegex("\\[[^\\]\\r\\n]+\\]\\[[^\\]\\r\\n]+\\]\\[[^\\]\\r\\n]+\\]")] private static partial Regex ThreeCameraBrackets();
-    [System.Text.RegularExpressions.GeneratedRegex("^[ \\t]*【镜头(\\d{2})｜(\\d+(?:\\.\\d+)?)(?:—|-)(\\d+(?:\\.\\d+)?)秒｜(\\d+(?:\\.\\d+)?)mm】[ \\t]*\\r?$", RegexOptions.Multiline)] private static partial Regex Seedance25ShotHeader();
-    [System.Text.RegularExpressions.GeneratedRegex("^\\s*【\\s*(\\d+(?:\\.\\d+)?)\\s*(?:—|-|~|至)\\s*(\\d+(?:\\.\\d+)?)\\s*秒\\s*】", RegexOptions.Multiline)] private static partial Regex CombatShotHeader();
-    [System.Text.RegularExpressions.GeneratedRegex("^\\s*【\\s*\\d+(?:\\.\\d+)?\\s*(?:—|-|~|至)\\s*\\d+(?:\\.\\d+)?\\s*秒\\s*】\\s*\\[[^\\]\\r\\n]+\\]\\[[^\\]\\r\\n]+\\]\\[[^\\]\\r\\n]+\\]")] private static partial Regex CombatShotWithThreeCameraBrackets();
-    [System.Text.RegularExpressions.GeneratedRegex("^@image([1-9]\\d*) ：（([^（）\\r\\n]+)）$")] private static partial Regex ImageMappingLine();
-    [System.Text.RegularExpressions.GeneratedRegex("^【[^，】\\r\\n]+，[^，】\\r\\n]+，[^，】\\r\\n]+，[^，】\\r\\n]+】")] private static partial Regex FourPhraseStyleLine();
-    [System.Text.RegularExpressions.GeneratedRegex("^\\s*\\[[^\\]\\r\\n]+\\]\\[[^\\]\\r\\n]+\\]\\[[^\\]\\r\\n]+\\]\\[[^\\]\\r\\n]+\\]")] private static partial Regex FourCameraBrackets();
-    [System.Text.RegularExpressions.GeneratedRegex("^\\s*\\d+(?:\\.\\d+)?\\s*(?:—|-|~|至)\\s*\\d+(?:\\.\\d+)?\\s*秒\\s*[:：]\\s*\\[[^\\]\\r\\n]+\\]\\[[^\\]\\r\\n]+\\]\\[[^\\]\\r\\n]+\\]\\[[^\\]\\r\\n]+\\]")] private static partial Regex FrameTimedCameraBrackets();
-    [System.Text.RegularExpressions.GeneratedRegex("对应分镜(\\d{2})\\s*[:：]\\s*([^\\r\\n]+)")] private static partial Regex TimeEntry();
-    [System.Text.RegularExpressions.GeneratedRegex("(?<!\\d)(\\d+(?:\\.\\d+)?)\\s*(?:—|-|~|至)\\s*(\\d+(?:\\.\\d+)?)\\s*秒")] private static partial Regex TimeInterval();
-    [System.Text.RegularExpressions.GeneratedRegex("(?:[（(]\\s*内心独白\\s*[）)]|内心独白\\s*[：:])")] private static partial Regex InternalMonologueAudioLabel();
-    [System.Text.RegularExpressions.GeneratedRegex("“([^”\\r\\n]*)”")] private static partial Regex QuotedSpeech();
-    [System.Text.RegularExpressions.GeneratedRegex("[（(][^）)\\r\\n]+[）)]\\s*\\[[^\\]\\r\\n]+\\]\\s*画外音\\s*[：:]")] private static partial Regex VoiceOverWithTone();
-    [System.Text.RegularExpressions.GeneratedRegex("(?:以\\s*)?\\d+(?:\\.\\d+)?\\s*倍\\s*(?:语速|速度)(?:完成|播放|说话)?")] private static partial Regex ClientVisibleSpeechSpeed();
-    [System.Text.RegularExpressions.GeneratedRegex("画面中(?:所有|其余)可见人物嘴唇闭合")] private static partial Regex GroupedLipClosure();
-    [System.Text.RegularExpressions.GeneratedRegex("(?:长镜头|一镜到底|复杂连续动作|恢宏气势展示|气势展示|云海|剑阵|通天法相|法相展示|气场展示|蓄力|慢动作|子弹时间|定格|凝滞|搏杀|反杀|攻防|攻击|闪避|格挡|受击|交锋|冲锋|挥剑|出拳|踢击|斩击|刺击|劈砍|兵器碰撞|法术|剑气|刀光|能量冲击)")] private static partial Regex SpecialLongOrCombatMarker();
-    [System.Text.RegularExpressions.GeneratedRegex("(?:关键情绪|情绪峰值|重大揭示|关键揭示|有意停留|戏剧性停顿|关系决断)")] private static partial Regex KeyHeldBeatMarker();
-    [System.Text.RegularExpressions.GeneratedRegex("(?:复杂地理|地理关系|空间尺度|群体规模|大幅位移|环境后果|全貌建立)")] private static partial Regex ComplexGeographyMarker();
-    [System.Text.RegularExpressions.GeneratedRegex("(?:紧张|争执|争吵|喜剧抢白|抢白|打断|急促|快速交锋|快速说|连珠炮)")] private static partial Regex RapidSpeechMarker();
-    [System.Text.RegularExpressions.GeneratedRegex("(?:悲痛|悲恸|震惊|庄重|关键揭示|重大揭示)")] private static partial Regex SlowDramaticSpeechMarker();
-    [System.Text.RegularExpressions.GeneratedRegex("(?:犹豫|哽咽|抽泣|哭腔|重伤|濒死|戏剧性停顿|长停顿|结巴)")] private static partial Regex VerySlowSpeechMarker();
-    [System.Text.RegularExpressions.GeneratedRegex("(?:画外音|旁白|系统音|设备音)")] private static partial Regex VoiceOverSpeechMarker();
-    [System.Text.RegularExpressions.GeneratedRegex("^(?:自然结束|完成动作|保持一致)[。！!？?]*$")] private static partial Regex GenericEndState();
-    [System.Text.RegularExpressions.GeneratedRegex("（[^（）\\r\\n]*）|“[^”\\r\\n]*”|\\[[^\\]\\r\\n]*\\]|【[^】\\r\\n]*】")] private static partial Regex OutsideNamedSpans();
-    [System.Text.RegularExpressions.GeneratedRegex("(?:他们|她们|它们|对方|两人|二人|众人|男主|女主|(?<![其利吉排吃内可])[他她它](?![人乡日物类者]))")] private static partial Regex NarrativePronoun();
+    [GeneratedRegex("\\[[^\\]\\r\\n]+\\]\\[[^\\]\\r\\n]+\\]\\[[^\\]\\r\\n]+\\]")] private static partial Regex ThreeCameraBrackets();
+    [GeneratedRegex("^[ \\t]*【镜头(\\d{2})｜(\\d+(?:\\.\\d+)?)(?:—|-)(\\d+(?:\\.\\d+)?)秒｜(\\d+(?:\\.\\d+)?)mm】[ \\t]*\\r?$", RegexOptions.Multiline)] private static partial Regex Seedance25ShotHeader();
+    [GeneratedRegex("^\\s*【\\s*(\\d+(?:\\.\\d+)?)\\s*(?:—|-|~|至)\\s*(\\d+(?:\\.\\d+)?)\\s*秒\\s*】", RegexOptions.Multiline)] private static partial Regex CombatShotHeader();
+    [GeneratedRegex("^\\s*【\\s*\\d+(?:\\.\\d+)?\\s*(?:—|-|~|至)\\s*\\d+(?:\\.\\d+)?\\s*秒\\s*】\\s*\\[[^\\]\\r\\n]+\\]\\[[^\\]\\r\\n]+\\]\\[[^\\]\\r\\n]+\\]")] private static partial Regex CombatShotWithThreeCameraBrackets();
+    [GeneratedRegex("^@image([1-9]\\d*) ：（([^（）\\r\\n]+)）$")] private static partial Regex ImageMappingLine();
+    [GeneratedRegex("^【[^，】\\r\\n]+，[^，】\\r\\n]+，[^，】\\r\\n]+，[^，】\\r\\n]+】")] private static partial Regex FourPhraseStyleLine();
+    [GeneratedRegex("^\\s*\\[[^\\]\\r\\n]+\\]\\[[^\\]\\r\\n]+\\]\\[[^\\]\\r\\n]+\\]\\[[^\\]\\r\\n]+\\]")] private static partial Regex FourCameraBrackets();
+    [GeneratedRegex("^\\s*\\d+(?:\\.\\d+)?\\s*(?:—|-|~|至)\\s*\\d+(?:\\.\\d+)?\\s*秒\\s*[:：]\\s*\\[[^\\]\\r\\n]+\\]\\[[^\\]\\r\\n]+\\]\\[[^\\]\\r\\n]+\\]\\[[^\\]\\r\\n]+\\]")] private static partial Regex FrameTimedCameraBrackets();
+    [GeneratedRegex("对应分镜(\\d{2})\\s*[:：]\\s*([^\\r\\n]+)")] private static partial Regex TimeEntry();
+    [GeneratedRegex("(?<!\\d)(\\d+(?:\\.\\d+)?)\\s*(?:—|-|~|至)\\s*(\\d+(?:\\.\\d+)?)\\s*秒")] private static partial Regex TimeInterval();
+    [GeneratedRegex("(?:[（(]\\s*内心独白\\s*[）)]|内心独白\\s*[：:])")] private static partial Regex InternalMonologueAudioLabel();
+    [GeneratedRegex("“([^”\\r\\n]*)”")] private static partial Regex QuotedSpeech();
+    [GeneratedRegex("[（(][^）)\\r\\n]+[）)]\\s*\\[[^\\]\\r\\n]+\\]\\s*画外音\\s*[：:]")] private static partial Regex VoiceOverWithTone();
+    [GeneratedRegex("(?:以\\s*)?\\d+(?:\\.\\d+)?\\s*倍\\s*(?:语速|速度)(?:完成|播放|说话)?")] private static partial Regex ClientVisibleSpeechSpeed();
+    [GeneratedRegex("画面中(?:所有|其余)可见人物嘴唇闭合")] private static partial Regex GroupedLipClosure();
+    [GeneratedRegex("(?:长镜头|一镜到底|复杂连续动作|恢宏气势展示|气势展示|云海|剑阵|通天法相|法相展示|气场展示|蓄力|慢动作|子弹时间|定格|凝滞|搏杀|反杀|攻防|攻击|闪避|格挡|受击|交锋|冲锋|挥剑|出拳|踢击|斩击|刺击|劈砍|兵器碰撞|法术|剑气|刀光|能量冲击)")] private static partial Regex SpecialLongOrCombatMarker();
+    [GeneratedRegex("(?:关键情绪|情绪峰值|重大揭示|关键揭示|有意停留|戏剧性停顿|关系决断)")] private static partial Regex KeyHeldBeatMarker();
+    [GeneratedRegex("(?:复杂地理|地理关系|空间尺度|群体规模|大幅位移|环境后果|全貌建立)")] private static partial Regex ComplexGeographyMarker();
+    [GeneratedRegex("(?:紧张|争执|争吵|喜剧抢白|抢白|打断|急促|快速交锋|快速说|连珠炮)")] private static partial Regex RapidSpeechMarker();
+    [GeneratedRegex("(?:悲痛|悲恸|震惊|庄重|关键揭示|重大揭示)")] private static partial Regex SlowDramaticSpeechMarker();
+    [GeneratedRegex("(?:犹豫|哽咽|抽泣|哭腔|重伤|濒死|戏剧性停顿|长停顿|结巴)")] private static partial Regex VerySlowSpeechMarker();
+    [GeneratedRegex("(?:画外音|旁白|系统音|设备音)")] private static partial Regex VoiceOverSpeechMarker();
+    [GeneratedRegex("^(?:自然结束|完成动作|保持一致)[。！!？?]*$")] private static partial Regex GenericEndState();
+    [GeneratedRegex("（[^（）\\r\\n]*）|“[^”\\r\\n]*”|\\[[^\\]\\r\\n]*\\]|【[^】\\r\\n]*】")] private static partial Regex OutsideNamedSpans();
+    [GeneratedRegex("(?:他们|她们|它们|对方|两人|二人|众人|男主|女主|(?<![其利吉排吃内可])[他她它](?![人乡日物类者]))")] private static partial Regex NarrativePronoun();
 
     private sealed record Voice(string Speaker, string Kind, string Text, int Shot, int Offset);
 
