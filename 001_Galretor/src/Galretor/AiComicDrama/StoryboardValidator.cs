@@ -304,7 +304,7 @@ internal static partial class StoryboardValidator
         string prompt,
         int referenceImages,
         List<string> errors,
-        string expectedLineAfterMappings = null)
+        string? expectedLineAfterMappings = null)
     {
         // A negative count is already reported by Validate, so no mapping rules are applied here.
         if (referenceImages < 0) return;
@@ -461,7 +461,7 @@ internal static partial class StoryboardValidator
     /// start, the body runs to the end of the prompt. Only the first occurrence of each heading is
     /// used.
     /// </summary>
-    private static string GetSectionBody(string prompt, string section, string nextSection)
+    private static string GetSectionBody(string prompt, string section, string? nextSection)
     {
         var start = prompt.IndexOf(section, StringComparison.Ordinal);
         if (start < 0) return string.Empty;
